@@ -93,9 +93,17 @@ public class EntryPoint
         EntryPoint instance = new EntryPoint();
         instance.Initialize();
 
-        while (true)
+        // The host ends a plug-in by aborting its fibers: Finally then cleans up.
+        try
         {
-            GameFiber.Yield();
+            while (true)
+            {
+                GameFiber.Yield();
+            }
+        }
+        finally
+        {
+            instance.Finally();
         }
     }
 
