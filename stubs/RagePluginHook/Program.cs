@@ -47,6 +47,18 @@ internal static class Program
                 Console.WriteLine("error: " + e.Message);
             }
         }
+        // Leaving the game unloads the plug-ins.
+        Unload();
+    }
+
+    private static void Unload()
+    {
+        foreach (GameFiber fiber in GameFiber.all.ToArray())
+        {
+            fiber.Abort();
+        }
+        GameFiber.all.Clear();
+        Console.WriteLine("plug-ins unloaded");
     }
 
     private static void RunFrame()
@@ -111,12 +123,7 @@ internal static class Program
                 PrintStatus();
                 break;
             case "unload":
-                foreach (GameFiber fiber in GameFiber.all.ToArray())
-                {
-                    fiber.Abort();
-                }
-                GameFiber.all.Clear();
-                Console.WriteLine("plug-ins unloaded");
+                Unload();
                 break;
             default:
                 Console.WriteLine("unknown command: " + words[0]);
