@@ -90,7 +90,8 @@ internal static class Program
                 Game.keysDown.Clear();
                 break;
             case "wait":
-                for (uint waited = 0; waited < uint.Parse(words[1]); waited += FrameMs)
+                uint milliseconds = uint.Parse(words[1]);
+                for (uint waited = 0; waited < milliseconds; waited += FrameMs)
                 {
                     RunFrame();
                 }

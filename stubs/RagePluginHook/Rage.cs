@@ -275,8 +275,7 @@ namespace Rage
         {
             try
             {
-                resume.Wait();
-                if (abortRequested) Thread.CurrentThread.Abort();
+                WaitForTurn();
                 start();
             }
             catch (ThreadAbortException)
@@ -308,8 +307,14 @@ namespace Rage
             GameFiber fiber = current;
             fiber.wakeTime = until;
             fiber.paused.Release();
-            fiber.resume.Wait();
-            if (fiber.abortRequested) Thread.CurrentThread.Abort();
+            fiber.WaitForTurn();
+        }
+
+        // Waits for the baton; a fiber aborted meanwhile ends here.
+        private void WaitForTurn()
+        {
+            resume.Wait();
+            if (abortRequested) Thread.CurrentThread.Abort();
         }
 
         public static void Yield()
