@@ -39,6 +39,7 @@ public class EntryPoint
 
         public void Play(string filePath)
         {
+            Stop();
             waveOut = new WaveOutEvent();
             audioFile = new AudioFileReader(filePath);
             waveOut.Init(audioFile);
@@ -118,6 +119,8 @@ public class EntryPoint
 
     public void Finally()
     {
+        Game.FrameRender -= OnFrameRender;
+        audioPlayer.Stop();
         Cleanup();
     }
 
@@ -160,8 +163,8 @@ public class EntryPoint
             float prohibitedRadius = 200f;
             float distanceToProhibited = playerPos.DistanceTo(prohibitedZoneCenter);
 
-            // Reset eventTriggeredThisNight a mezzanotte
-            if (currentDay != lastEventDay)
+            // Reset eventTriggeredThisNight di giorno, a notte finita
+            if (!isNight && currentDay != lastEventDay)
             {
                 lastEventDay = currentDay;
                 eventTriggeredThisNight = false;
@@ -385,8 +388,7 @@ public class EntryPoint
 
                         // The erratic pattern starts only when the player is in a vehicle at a
                         // Hovering frame. Once erraticStarted is set, the branch keeps running
-                        // even after the player leaves the vehicle. At that point CurrentVehicle
-                        // would be null, and the surrounding catch ends this fiber.
+                        // even after the player leaves the vehicle, and then circles the player.
                         if (p.IsInAnyVehicle(false) || erraticStarted)
                         {
                             if (!erraticStarted)
@@ -396,7 +398,7 @@ public class EntryPoint
                                 lastTargetUpdateTime = 0;
                             }
 
-                            Vector3 playerVehiclePos = p.CurrentVehicle.Position;
+                            Vector3 playerVehiclePos = p.IsInAnyVehicle(false) ? p.CurrentVehicle.Position : p.Position;
 
                             // A new waypoint is chosen every 2.5 s. Eight offsets per loop and
                             // offsetCyclesToRepeat = 2 give 16 waypoints, or about 40 s, before

@@ -101,6 +101,25 @@ public class GameTests
     }
 
     [Fact]
+    public void LeavingTheVehicleWhileItCirclesKeepsItCirclingThePlayer()
+    {
+        string[] parts = Statuses(Play("vehicle;key RControlKey;wait 3000;leave;wait 2500;status;wait 2500;status"));
+
+        float[] before = UfoPosition(parts[1]);
+        float[] after = UfoPosition(parts[2]);
+        Assert.True(Math.Abs(after[0] - before[0]) + Math.Abs(after[1] - before[1]) > 30, "not moving on: " + parts[2]);
+    }
+
+    [Fact]
+    public void ASecondEventInAVehicleStopsTheFirstOnesMusic()
+    {
+        string output = Play("vehicle;key RControlKey;wait 25000;key RControlKey;wait 1000;status");
+
+        int secondOpen = output.LastIndexOf("[winmm] device open");
+        Assert.True(output.IndexOf("[winmm] device closed") < secondOpen && secondOpen > output.IndexOf("[winmm] device open"), output);
+    }
+
+    [Fact]
     public void NightNearFortZancudoBringsTheUfo()
     {
         Assert.Contains("[notification] FIGHT THE FUTURE", Play("goto -2360 3110 32;clock 23;wait 600000"));
@@ -164,9 +183,9 @@ public class GameTests
     }
 
     [Fact]
-    public void NightVisitComesOncePerDayOfMonth()
+    public void NightVisitComesOncePerNight()
     {
-        string[] parts = Statuses(Play("goto -2360 3110 32;clock 23 5;wait 1200000;status;clock 23 6;wait 600000;status"));
+        string[] parts = Statuses(Play("goto -2360 3110 32;clock 23 5;wait 1200000;status;clock 12 6;wait 6000;clock 23 6;wait 600000;status"));
 
         Assert.Equal(1, Count(parts[0], "[winmm] device open"));
         Assert.Equal(1, Count(parts[1], "[winmm] device open"));
