@@ -115,8 +115,9 @@ public class GameTests
     {
         string output = Play("vehicle;key RControlKey;wait 25000;key RControlKey;wait 1000;status");
 
-        int secondOpen = output.LastIndexOf("[winmm] device open");
-        Assert.True(output.IndexOf("[winmm] device closed") < secondOpen && secondOpen > output.IndexOf("[winmm] device open"), output);
+        string[] opens = output.Split(new[] { "[winmm] device open" }, StringSplitOptions.None);
+        Assert.Equal(3, opens.Length);
+        Assert.Contains("[winmm] device closed", opens[1]);
     }
 
     [Fact]
