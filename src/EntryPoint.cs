@@ -231,15 +231,15 @@ public class EntryPoint
         {
             Vehicle veh = player.CurrentVehicle;
 
-            string audioPathv = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "plugins", "ufomusico", "ufomusic1.wav");
+            string vehicleAudioPath = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "plugins", "ufomusico", "ufomusic1.wav");
 
-            if (!File.Exists(audioPathv))
+            if (!File.Exists(vehicleAudioPath))
             {
-                Game.DisplayNotification("File audio non trovato: " + audioPathv);
+                Game.DisplayNotification("File audio non trovato: " + vehicleAudioPath);
                 isActive = false;
                 return;
             }
-            audioPlayer.Play(audioPathv);
+            audioPlayer.Play(vehicleAudioPath);
 
             // In a vehicle the craft spawns only 50 units up and nearby, and its target equals the
             // spawn point. MoveEntitySmooth therefore returns at once and hovering starts
@@ -352,8 +352,8 @@ public class EntryPoint
                                 if (entity != null && entity.Exists())
                                 {
                                     Vector3 entityPos = entity.Position;
-                                    Vector3 directionToUfo = entityPos - ufoPos;
-                                    float distance = directionToUfo.Length();
+                                    Vector3 directionFromUfo = entityPos - ufoPos;
+                                    float distance = directionFromUfo.Length();
                                     // Clamping the distance keeps Normalize and the division away
                                     // from a zero-length vector when an entity sits exactly at the
                                     // UFO.
@@ -362,13 +362,13 @@ public class EntryPoint
                                     float repulsionRadius = 50f;
                                     if (distance <= repulsionRadius)
                                     {
-                                        directionToUfo.Normalize();
+                                        directionFromUfo.Normalize();
                                         float forceMagnitude = 10f * (1 - (distance / repulsionRadius));
 
                                         NativeFunction.Natives.APPLY_FORCE_TO_ENTITY(entity, 1,
-                                            directionToUfo.X * forceMagnitude,
-                                            directionToUfo.Y * forceMagnitude,
-                                            directionToUfo.Z * forceMagnitude + 0.1f,
+                                            directionFromUfo.X * forceMagnitude,
+                                            directionFromUfo.Y * forceMagnitude,
+                                            directionFromUfo.Z * forceMagnitude + 0.1f,
                                             0f, 0f, 0f,
                                             true, true, true, true, false, true);
                                     }
