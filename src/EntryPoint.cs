@@ -131,7 +131,6 @@ public class EntryPoint
             GameFiber.Yield();
             if (Game.IsKeyDownRightNow(Keys.RControlKey))
             {
-                Ped player = Game.LocalPlayer.Character;
                 if (!isActive)
                 {
                     StartUfoEvent();
@@ -432,7 +431,7 @@ public class EntryPoint
                             Vector3 newPos = Vector3.Lerp(currentUfoPos, erraticTargetPos, gentleLerp);
 
                             // Oscillazione fissa
-                            float time = (float)Game.GameTime / 1000f;
+                            float time = Game.GameTime / 1000f;
                             float oscX = (float)Math.Sin(time * 0.6) * 0.3f;
                             float oscY = (float)Math.Cos(time * 0.4) * 0.3f;
                             float oscZ = (float)Math.Sin(time * 0.8) * 0.05f;
@@ -639,13 +638,11 @@ public class EntryPoint
                 ufoPos.Z + rotatingLightHeightOffset
             );
 
-            float flickerIntensity = 1.0f;
-
             NativeFunction.Natives.DRAW_SPOT_LIGHT(
                 lightPos.X, lightPos.Y, lightPos.Z,
                 direction.X, direction.Y, direction.Z,
                 255, 255, 255,
-                intensity * flickerIntensity,
+                intensity,
                 2.2f, // cono
                 falloff,
                 spotAngle,
